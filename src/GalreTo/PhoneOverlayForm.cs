@@ -938,7 +938,7 @@ namespace GalreTo
             PostBridgeAction("hudpc", "", "");
         }
 
-        private static Process FindGtaProcess()
+        internal static Process FindGtaProcess()
         {
             var processes = Process.GetProcessesByName("gta_sa");
             foreach (var process in processes)
