@@ -12,7 +12,7 @@ namespace GalreTo
     sealed class LauncherForm : Form
     {
         const string ServerAddress = "203.0.113.10:7777";
-        const string ComponentManifestUrl = "https://community.example/pc-components.txt";
+        static readonly string ComponentManifestUrl = System.Configuration.ConfigurationManager.AppSettings["ComponentManifestUrl"] ?? "https://community.example/pc-components.txt";
         const bool EnableExternalHudFallback = true;
         readonly string assetsDirectory;
         readonly string settingsDirectory;

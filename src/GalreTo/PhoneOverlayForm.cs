@@ -18,7 +18,7 @@ namespace GalreTo
         private const int EscapeHotkeyId = 0x454D45;
         private const int WmHotkey = 0x0312;
         private const bool EnableExperimentalPhoneHotkeys = true;
-        private const string BridgeUrl = "https://launcher.example/api/launcher-bridge.php";
+        private static readonly string BridgeUrl = System.Configuration.ConfigurationManager.AppSettings["BridgeUrl"] ?? "https://launcher.example/api/launcher-bridge.php";
         private const string BridgeToken = "YOUR_BRIDGE_TOKEN";
         private static readonly bool EnableExperimentalNativeHud;
         private static readonly bool EnableLegacySendKeysCommandFallback;
