@@ -622,7 +622,7 @@ namespace GalreTo
                 SetPcHudEnabled(false);
                 if (hudOverlay != null && !hudOverlay.IsDisposed) hudOverlay.Close();
                 if (phoneOverlay != null && !phoneOverlay.IsDisposed) phoneOverlay.Close();
-                else Close();
+                if (!IsDisposed) Close();
             }
         }
 
@@ -708,7 +708,7 @@ namespace GalreTo
             return new Rectangle((area.Width - width) / 2, (area.Height - height) / 2, width, height);
         }
 
-        static Label MakeLabel(string text, int x, int y, int width, int height, float size, FontStyle style, Color color)
+        internal static Label MakeLabel(string text, int x, int y, int width, int height, float size, FontStyle style, Color color)
         {
             return new Label { Text = text, Location = new Point(x, y), Size = new Size(width, height), Font = new Font("Segoe UI", size, style, GraphicsUnit.Point), ForeColor = color, BackColor = Color.Transparent };
         }

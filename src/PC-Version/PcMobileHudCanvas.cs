@@ -320,7 +320,7 @@ namespace GalreTo {
             }
         }
 
-        private static GraphicsPath RoundPath(RectangleF bounds, float radius) {
+        internal static GraphicsPath RoundPath(RectangleF bounds, float radius) {
             float diameter = radius * 2f;
             GraphicsPath path = new GraphicsPath();
             path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 180, 90);
