@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -36,6 +37,21 @@ namespace GalreTo.Tests
                 Assert.Equal(System.Drawing.Color.FromArgb(11, 33, 20), TestHome.Get<System.Drawing.Color>(TestHome.Get<RoundedButton>(launcher, "registerTab"), "fill"));
                 TestHome.Click(launcher, "DISCORD");
             }
+        }
+
+        [Fact]
+        public void HeaderDragsAndClosesTheWindow()
+        {
+            LauncherForm launcher = new LauncherForm();
+            launcher.Show();
+            Control header = launcher.Controls.Cast<Control>().First(control => control.Height == 54);
+            System.Drawing.Point start = launcher.Location;
+            TestHome.Call(header, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0));
+            TestHome.Call(header, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 60, 40, 0));
+            TestHome.Call(header, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 60, 40, 0));
+            Assert.Equal(new System.Drawing.Point(start.X + 50, start.Y + 30), launcher.Location);
+            header.Controls.OfType<FlatButton>().First(button => button.Text == "×").PerformClick();
+            Assert.True(launcher.IsDisposed);
         }
 
         [Fact]
