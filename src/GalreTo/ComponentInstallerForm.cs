@@ -169,11 +169,14 @@ namespace GalreTo
 
         void Extract(string zipPath)
         {
+            string root = Path.GetFullPath(targetFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (ZipArchive archive = ZipFile.OpenRead(zipPath))
             {
                 foreach (ZipArchiveEntry entry in archive.Entries)
                 {
-                    string path = Path.Combine(targetFolder, entry.FullName);
+                    string path = Path.GetFullPath(Path.Combine(root, entry.FullName));
+                    if (!(path + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.Ordinal))
+                        throw new IOException("arquivo fora da pasta do cliente: " + entry.FullName);
                     if (entry.Name.Length == 0)
                     {
                         Directory.CreateDirectory(path);

@@ -717,7 +717,7 @@ namespace GalreTo
         {
             if (e.Button != MouseButtons.Left) return;
             dragging = true;
-            dragOrigin = e.Location;
+            dragOrigin = PointToClient(((Control)sender).PointToScreen(e.Location));
         }
 
         void ContinueDrag(object sender, MouseEventArgs e)

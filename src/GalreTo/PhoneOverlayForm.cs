@@ -789,7 +789,7 @@ namespace GalreTo
                 MarkGameLoggedIn(IsLoginSuccessLine(line) ? "login" : "atividade no servidor");
             TryRegisterNativeHud(line);
 
-            if (line.IndexOf("@EMERALD_NATIVE_PHONE:OPEN@", StringComparison.Ordinal) >= 0)
+            if (ServerMarkerIndex(line, "@EMERALD_NATIVE_PHONE:OPEN@") >= 0)
             {
                 MarkGameLoggedIn("comando /celular");
                 if (EnableExperimentalNativeHud && !nativeHudHandshakeSent)
@@ -801,19 +801,19 @@ namespace GalreTo
                 return;
             }
 
-            int bankMarker = line.IndexOf("@EMERALD_NATIVE_BANK|", StringComparison.Ordinal);
+            int bankMarker = ServerMarkerIndex(line, "@EMERALD_NATIVE_BANK|");
             if (bankMarker >= 0)
             {
                 phoneCanvas.UpdateBankState(line.Substring(bankMarker).Trim());
             }
 
-            int phoneEventMarker = line.IndexOf("@EMERALD_PHONE|", StringComparison.Ordinal);
+            int phoneEventMarker = ServerMarkerIndex(line, "@EMERALD_PHONE|");
             if (phoneEventMarker >= 0)
             {
                 phoneCanvas.UpdatePhoneEvent(line.Substring(phoneEventMarker).Trim());
             }
 
-            int marker = line.IndexOf("@EMERALD_HUD|", StringComparison.Ordinal);
+            int marker = ServerMarkerIndex(line, "@EMERALD_HUD|");
             if (marker >= 0 && HudPayloadReceived != null)
             {
                 nativeHudHandshakeSent = true;
@@ -918,9 +918,19 @@ namespace GalreTo
                 line.IndexOf("Bonus Diario", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 line.IndexOf("GUIA POR VOZ", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 line.IndexOf("TUTORIAL:", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                line.IndexOf("@EMERALD_HUD|", StringComparison.Ordinal) >= 0 ||
-                line.IndexOf("@EMERALD_PHONE|", StringComparison.Ordinal) >= 0 ||
-                line.IndexOf("@EMERALD_NATIVE_PHONE:OPEN@", StringComparison.Ordinal) >= 0;
+                ServerMarkerIndex(line, "@EMERALD_HUD|") >= 0 ||
+                ServerMarkerIndex(line, "@EMERALD_PHONE|") >= 0 ||
+                ServerMarkerIndex(line, "@EMERALD_NATIVE_PHONE:OPEN@") >= 0;
+        }
+
+        // A server marker counts only where the message starts, after SA-MP's "[hh:mm:ss]"
+        // timestamp, so a marker quoted in another player's chat is ignored.
+        private static int ServerMarkerIndex(string line, string marker)
+        {
+            var start = line.StartsWith("[", StringComparison.Ordinal) ? line.IndexOf(']') + 1 : 0;
+            while (start < line.Length && Char.IsWhiteSpace(line[start]))
+                start++;
+            return String.CompareOrdinal(line, start, marker, 0, marker.Length) == 0 ? start : -1;
         }
 
         private void RequestNativeHudHandshake()

@@ -296,7 +296,7 @@ namespace GalreTo {
             if (id <= 0) return 0;
             if (id >= 1 && id <= 15) return 1;
             if (id >= 22 && id <= 24) return 2;
-            if ((id >= 28 && id <= 32) || id == 38) return 3;
+            if ((id >= 28 && id <= 29) || id == 38) return 3;
             if ((id >= 25 && id <= 27) || (id >= 30 && id <= 34)) return 4;
             if (id >= 35 && id <= 37) return 5;
             return 2;

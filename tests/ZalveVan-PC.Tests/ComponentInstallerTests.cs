@@ -65,6 +65,7 @@ namespace GalreTo.Tests
 
             TestHome.MakeZip(Path.Combine(served, "cliente.zip"), "samp.exe", "samp.dll");
             File.WriteAllText(Path.Combine(served, "quebrado.zip"), "not a zip");
+            TestHome.MakeZip(Path.Combine(served, "fora.zip"), "../fora.txt");
             using (Process server = Serve("CLIENTE|cliente.zip\n"))
             {
                 try
@@ -74,6 +75,9 @@ namespace GalreTo.Tests
                     Assert.Contains("nenhum componente", Install());
                     File.WriteAllText(Path.Combine(served, "pc-components.txt"), "CLIENTE|quebrado.zip\n");
                     Assert.Contains("Erro ao instalar CLIENTE", Install());
+                    File.WriteAllText(Path.Combine(served, "pc-components.txt"), "FORA|fora.zip\n");
+                    Assert.Contains("Erro ao instalar FORA: arquivo fora da pasta do cliente", Install());
+                    Assert.False(File.Exists(Path.Combine(TestHome.GameFolder, "..", "fora.txt")));
                 }
                 finally
                 {

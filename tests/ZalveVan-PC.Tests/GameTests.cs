@@ -56,7 +56,7 @@ namespace GalreTo.Tests
             Assert.Contains("Verificação concluída. Cliente: " + samp, LauncherLog());
             Assert.Contains("SA-MP iniciado em 203.0.113.10:7777 | " + samp, LauncherLog());
 
-            Chat("Login efetuado com sucesso", "@EMERALD_HUD|80|50|M4|30|120|15000|70|60|50|31", "@EMERALD_NATIVE_BANK|2500|300", "@EMERALD_PHONE|ONLINE|Ana,Beto");
+            Chat("Login efetuado com sucesso", "@EMERALD_HUD|80|50|M4|30|120|15000|70|60|50|31", "@EMERALD_NATIVE_BANK|2500|300", "[20:10:00] @EMERALD_PHONE|ONLINE|Ana,Beto", "[20:10:01] Bob: @EMERALD_NATIVE_PHONE:OPEN@ @EMERALD_NATIVE_BANK|9|0");
             TestHome.WaitFor(() => File.Exists(flag), "the PC HUD flag");
             Assert.Contains("Login confirmado no chatlog; HUD PC liberado.", LauncherLog());
             TestHome.WaitFor(() => TestHome.HudBytes(TestHome.GameFolder) == "0 0", "GTA's HUD hidden");
@@ -65,6 +65,7 @@ namespace GalreTo.Tests
             PhoneCanvas phone = TestHome.Get<PhoneCanvas>(TestHome.Get<PhoneOverlayForm>(launcher, "phoneOverlay"), "phoneCanvas");
             Assert.Equal("R$ 2.500", TestHome.Get<Label>(phone, "balanceLabel").Text);
             Assert.Equal(new[] { "Ana", "Beto" }, TestHome.Get<ListBox>(phone, "contactsList").Items.Cast<string>());
+            Assert.False(TestHome.Get<PhoneOverlayForm>(launcher, "phoneOverlay").IsPhoneOpen);
 
             TestHome.KillGame();
             TestHome.WaitFor(() => launcher.IsDisposed, "the launcher to close");

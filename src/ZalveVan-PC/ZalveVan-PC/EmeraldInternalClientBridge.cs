@@ -1,6 +1,7 @@
 using System;
 using System.IO.Pipes;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace GalreTo
 {
@@ -28,15 +29,17 @@ namespace GalreTo
             response = "";
             try
             {
-                using (NamedPipeClientStream client = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut))
+                using (NamedPipeClientStream client = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous))
                 {
                     client.Connect(timeoutMs);
                     byte[] bytes = Encoding.ASCII.GetBytes(message ?? "");
                     client.Write(bytes, 0, bytes.Length);
                     client.Flush();
-                    client.WaitForPipeDrain();
+                    if (!Task.Run(() => client.WaitForPipeDrain()).Wait(timeoutMs)) return false;
                     byte[] buffer = new byte[512];
-                    int read = client.Read(buffer, 0, buffer.Length);
+                    Task<int> reading = client.ReadAsync(buffer, 0, buffer.Length);
+                    if (!reading.Wait(timeoutMs)) return false;
+                    int read = reading.Result;
                     if (read <= 0) return false;
                     response = Encoding.ASCII.GetString(buffer, 0, read);
                     return response.StartsWith("EMERALD_PC_CLIENT_OK|", StringComparison.OrdinalIgnoreCase);
