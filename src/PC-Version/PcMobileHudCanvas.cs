@@ -274,16 +274,16 @@ namespace GalreTo {
                     return;
                 }
                 PointF grip = new PointF(bounds.X + 6f * scale, bounds.Y + 12f * scale);
-                PointF long2 = new PointF(bounds.X + (category >= 4 ? 54f : 42f) * scale, bounds.Y + 12f * scale);
+                PointF muzzle = new PointF(bounds.X + (category >= 4 ? 54f : 42f) * scale, bounds.Y + 12f * scale);
                 PointF magazine = new PointF(bounds.X + 29f * scale, bounds.Y + 22f * scale);
                 PointF trigger = new PointF(bounds.X + 22f * scale, bounds.Y + 29f * scale);
-                graphics.DrawLine(black, grip, long2);
+                graphics.DrawLine(black, grip, muzzle);
                 graphics.DrawLine(black, new PointF(bounds.X + 20f * scale, bounds.Y + 14f * scale), trigger);
                 graphics.DrawLine(black, new PointF(bounds.X + 27f * scale, bounds.Y + 16f * scale), magazine);
                 if (category >= 4) {
                     graphics.DrawLine(black, bounds.X + 42f * scale, bounds.Y + 14f * scale, bounds.X + 54f * scale, bounds.Y + 24f * scale);
                 }
-                graphics.DrawLine(white, grip, long2);
+                graphics.DrawLine(white, grip, muzzle);
                 graphics.DrawLine(white, new PointF(bounds.X + 20f * scale, bounds.Y + 14f * scale), trigger);
                 graphics.DrawLine(white, new PointF(bounds.X + 27f * scale, bounds.Y + 16f * scale), magazine);
                 if (category >= 4) {
