@@ -610,9 +610,9 @@ namespace GalreTo
                 if (phoneOverlay != null && !phoneOverlay.IsDisposed) phoneOverlay.SyncWithGameWindow();
                 if (hudOverlay != null && !hudOverlay.IsDisposed)
                 {
-                    bool phoneHidden = phoneOverlay != null && !phoneOverlay.IsDisposed && phoneOverlay.IsPhoneOpen;
+                    bool phoneOpen = phoneOverlay != null && !phoneOverlay.IsDisposed && phoneOverlay.IsPhoneOpen;
                     bool loggedIn = phoneOverlay != null && !phoneOverlay.IsDisposed && phoneOverlay.IsGameLoggedIn;
-                    hudOverlay.SyncWithGameWindow(phoneHidden, loggedIn);
+                    hudOverlay.SyncWithGameWindow(phoneOpen, loggedIn);
                 }
             }
             else if (gameProcessSeen)
