@@ -21,8 +21,8 @@ namespace GalreTo
         {
             this.launchAction = launchAction;
             Text = "ZalveVan - Carregando";
-            Icon realIcon = EmeraldAppIcon.Load();
-            if (realIcon != null) Icon = realIcon;
+            Icon appIcon = EmeraldAppIcon.Load();
+            if (appIcon != null) Icon = appIcon;
             ClientSize = new Size(1280, 720);
             StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.None;
