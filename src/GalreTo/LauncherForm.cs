@@ -191,10 +191,8 @@ namespace GalreTo
             selectButton.Click += delegate { SelectGta(); };
             card.Controls.Add(selectButton);
 
-            pathLabel = MakeLabel("Procurando instalação do SA-MP...", 31, 428, 355, 38, 7.5F, FontStyle.Regular, Color.FromArgb(105, 129, 114));
+            pathLabel = MakeLabel("Procurando instalação do SA-MP...", 31, 475, 355, 30, 7.5F, FontStyle.Regular, Color.FromArgb(105, 129, 114));
             card.Controls.Add(pathLabel);
-            pathLabel.Location = new Point(31, 475);
-            pathLabel.Size = new Size(355, 30);
             installStatusLabel = MakeLabel("DATA / VOIP: clique em instalar para verificar.", 31, 503, 355, 18, 7.2F, FontStyle.Regular, Color.FromArgb(90, 115, 100));
             card.Controls.Add(installStatusLabel);
 
