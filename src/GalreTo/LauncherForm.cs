@@ -48,7 +48,7 @@ namespace GalreTo
             internalClientBridge = new EmeraldInternalClientBridge();
 
             Text = "ZalveVan - Launcher PC";
-            System.Drawing.Icon appIcon = EmeraldAppIcon.Load();
+            Icon appIcon = EmeraldAppIcon.Load();
             if (appIcon != null)
             {
                 Icon = appIcon;
