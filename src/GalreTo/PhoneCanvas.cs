@@ -135,7 +135,7 @@ namespace GalreTo
 
             noticeLabel = new Label();
             noticeLabel.Bounds = new Rectangle(22, 14, 240, 46);
-            noticeLabel.BackColor = Color.FromArgb(16, 57, 37);
+            noticeLabel.BackColor = AppColour;
             noticeLabel.ForeColor = TextColour;
             noticeLabel.Font = smallFont;
             noticeLabel.TextAlign = ContentAlignment.MiddleCenter;
